@@ -40,6 +40,9 @@ namespace Dalrotia.Speedup.WinServices
         public void Update()
         { }
 
+        public void Apply(Dictionary<string, IProfileServiceBase> services, bool permanent)
+        { }
+
         public IWinService ParentService
         {
             get { return null; }
