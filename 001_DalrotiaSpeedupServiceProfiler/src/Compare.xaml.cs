@@ -5,7 +5,7 @@ namespace Dalrotia.Speedup.ServiceProfiler
     using System.ServiceProcess;
     using System.Windows;
 
-    using Dalrotia.Speedup.Common.Log;
+    using static Dalrotia.Speedup.Common.Log;
     using Dalrotia.Speedup.WinServices;
 
     /// <summary>
