@@ -126,13 +126,13 @@ namespace Dalrotia.Speedup.WinServices
                 return;
             }
             Log.Dbg(Log.LogLevel.DEBUG_Windows, "Apply " + wanted + " permanent: " + permanent);
+            Update();
             // The start type comes first: a disabled service can't be started.
-            if (permanent && config.GetStartType(Name) != wanted.StartType)
+            if (permanent && StartType != wanted.StartType)
             {
                 config.SetStartType(Name, wanted.StartType);
             }
-            controller.Refresh();
-            if (controller.Status != wanted.Status)
+            if (Status != wanted.Status)
             {
                 if (wanted.Status == ServiceControllerStatus.Stopped)
                 {
@@ -140,6 +140,11 @@ namespace Dalrotia.Speedup.WinServices
                 }
                 else if (wanted.Status == ServiceControllerStatus.Running)
                 {
+                    // The service it depends on gets its wanted start type first, or it can't be started.
+                    if (ParentService != null)
+                    {
+                        ParentService.Apply(services, permanent);
+                    }
                     controller.Start();
                 }
                 controller.WaitForStatus(wanted.Status, StatusTimeout);
