@@ -64,11 +64,16 @@ namespace System.ServiceProcess
             }
         }
 
+        // A service not yet seen gets its state after a boot, kept from then on.
         public void Refresh()
         {
             var status = GetValue(StatusValue) as string;
-            Status = status != null ? (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), status)
-                : 2.Equals(GetValue("Start")) ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped;
+            if (status == null)
+            {
+                SetStatus(2.Equals(GetValue("Start")) ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped);
+                return;
+            }
+            Status = (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), status);
         }
 
         // Stops the running services that depend on this one first.
