@@ -107,6 +107,11 @@ namespace Dalrotia.Speedup.WinServices.Tests
             Assert.Equal(new[] { "Spooler", "Fax", "WSearch", "SysMain", "DiagTrack" }, loaded["Turbo Mode"].Services.Keys);
             Assert.Equal(new[] { "WSearch", "DiagTrack", "Themes", "wuauserv" }, loaded["Economy Mode"].Services.Keys);
             Assert.Equal("StopThemes", settings.ServiceRegValues["themes"]);
+
+            // The empty line after the last newline is shorter than the columns a row is read from.
+            File.WriteAllText("BoostProfiles.csv", "Registry-Setting;OsServiceName;Turbo Mode\nStopFax;Fax;Y\n");
+            Assert.Equal(new[] { "Fax" }, profiles.LoadProfiles(new DefinitionFileLoaderClass(), settings)["Turbo Mode"].Services.Keys);
+            Assert.Equal("StopFax", settings.ServiceRegValues["fax"]);
         }
 
         [Fact]

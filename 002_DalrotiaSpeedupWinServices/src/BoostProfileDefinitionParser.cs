@@ -79,9 +79,9 @@ namespace Dalrotia.Speedup.WinServices
             {
                 var line = lines[i];
                 string[] row = line.Split(';');
-                // Rows shorter than this are skipped, but a row exactly serviceNamesColumn long
-                // still passes and indexing that column throws.
-                if (row.Length >= serviceNamesColumn)
+                // Rows too short to hold every column read below, such as the empty line after
+                // the last newline, are skipped.
+                if (row.Length > Math.Max(Math.Max(serviceNamesColumn, regKeyColumn), profileStartColumn + profiles.Count - 1))
                 {
                     for (int j = 0; j < profiles.Count; ++j)
                     {
@@ -108,7 +108,7 @@ namespace Dalrotia.Speedup.WinServices
             {
                 var line = lines[i];
                 string[] row = line.Split(';');
-                if (row.Length >= Math.Max(regKeyColumn, serviceNamesColumn))
+                if (row.Length > Math.Max(regKeyColumn, serviceNamesColumn))
                 {
                     regValues.Add(row[serviceNamesColumn], row[regKeyColumn]);
                 }
