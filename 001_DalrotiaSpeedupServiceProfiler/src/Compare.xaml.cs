@@ -61,9 +61,9 @@ namespace Dalrotia.Speedup.ServiceProfiler
             // touch WPF elements without dispatching.
             this.update.Interval = 1000;
             this.update.Tick += new EventHandler(this.Update_Tick);
-            // Nothing here stops the timer, so it keeps ticking for as long as this instance is
-            // alive.
+            // Closing the window disposes the timer, which stops it.
             this.update.Start();
+            this.Closed += (sender, e) => this.update.Dispose();
         }
 
         /// <summary>

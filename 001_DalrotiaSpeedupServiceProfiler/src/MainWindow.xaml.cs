@@ -5,6 +5,7 @@ using System.ComponentModel;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using Dalrotia.Speedup.Common;
 using Dalrotia.Speedup.WinServices;
 using SpeedupInfo;
@@ -75,7 +76,9 @@ namespace Dalrotia.Speedup.ServiceProfiler
             }
 
             // ObservableCollection only signals adds and removes, not changes inside an item, so
-            // listeners are told that the state of the services was refreshed.
+            // the collection's view, which both lists share, is refreshed to show the new states,
+            // and listeners are told that the state of the services was refreshed.
+            CollectionViewSource.GetDefaultView(Services1).Refresh();
             if (PropertyChanged != null)
             {
                 PropertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs("Services1"));
