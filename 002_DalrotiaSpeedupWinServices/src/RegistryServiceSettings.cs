@@ -35,7 +35,7 @@ namespace Dalrotia.Speedup.WinServices
             string sKey = "Software\\Dalrotia\\Speedup\\Power Profiles\\" + profileName;
             string look = sKey + "\\" + value;
             Log.Dbg(Log.LogLevel.XDEBUG_Windows, "canStop - lookup value: " + look);
-            RegistryKey key = Registry.LocalMachine.OpenSubKey(sKey);
+            using RegistryKey key = Registry.LocalMachine.OpenSubKey(sKey);
             if (key == null)
             {
                 Log.Dbg(Log.LogLevel.XDEBUG_Windows, "canStop - key not found: " + sKey);
