@@ -12,35 +12,7 @@ namespace Dalrotia.Speedup.WinServices
     {
         protected IProfileManager profiles;
 
-        ActivationProgressHandler handler;
-        public event ActivationProgressHandler ActivationProgress
-        {
-            // Lock-free add: retries Combine until no other thread replaced the handler between
-            // read and swap.
-            add
-            {
-                ActivationProgressHandler key;
-                ActivationProgressHandler input = handler;
-                do
-                {
-                    key = input;
-                    ActivationProgressHandler value2 = (ActivationProgressHandler)System.Delegate.Combine(key, value);
-                    input = Interlocked.CompareExchange(ref this.handler, value2, key);
-                } while (input != key);
-            }
-            // Same compare-and-swap retry as add, using Remove.
-            remove
-            {
-                ActivationProgressHandler key;
-                ActivationProgressHandler input = handler;
-                do
-                {
-                    key = input;
-                    ActivationProgressHandler value2 = (ActivationProgressHandler)System.Delegate.Remove(key, value);
-                    input = Interlocked.CompareExchange(ref this.handler, value2, key);
-                } while (input != key);
-            }
-        }
+        public event ActivationProgressHandler ActivationProgress;
 
         public Dictionary<string, IProfileServiceBase> Services
         {
@@ -65,13 +37,13 @@ namespace Dalrotia.Speedup.WinServices
             Log.Dbg(Log.LogLevel.DEBUG_Windows, "Activate " + Name + " permanent: " + permanent);
 
             // Reports 0% before any work, including deactivating the previous profile.
-            if (handler != null)
+            if (ActivationProgress != null)
             {
-                handler(this, 0, true, null);
+                ActivationProgress(this, 0, true, null);
             }
             IActiveProfile old = this.profiles.CurrentProfile;
             bool changeProfile = false;
-            bool initial = false;
+            bool sameProfile = false;
             if (old != null)
             {
                 // Switching profiles: the old one is undone first and its progress is relayed as
@@ -87,8 +59,8 @@ namespace Dalrotia.Speedup.WinServices
 
                 // Re-applying the same profile; changes are then merged into the existing restore
                 // data instead of replacing it.
-                initial = Name.Equals(old.Name, StringComparison.InvariantCultureIgnoreCase);
-                if (initial)
+                sameProfile = Name.Equals(old.Name, StringComparison.InvariantCultureIgnoreCase);
+                if (sameProfile)
                 {
                     Log.Dbg(Log.LogLevel.DEBUG_NoLog, "updating current profile: " + Name );
                 }
@@ -98,14 +70,14 @@ namespace Dalrotia.Speedup.WinServices
             // changed.
             Dictionary<string, IServiceBase> oldState = this.profiles.GetWindowsServicesSnapshot();
             var services = this.profiles.GetWindowsServices();
-            int sPerc = 0;
+            int applied = 0;
             foreach (IProfileService s in Services.Values)
             {
                 try
                 {
                     // On a re-apply, services the settings forbid stopping are reset to the state
                     // saved before the profile was first applied.
-                    if (initial && !Settings.CanStopService(Name, s.Name))
+                    if (sameProfile && !Settings.CanStopService(Name, s.Name))
                     {
                         var prev = old.GetPreviousServiceState(s.Name);
                         ((ProfileService)s).Status = prev.Status;
@@ -114,18 +86,18 @@ namespace Dalrotia.Speedup.WinServices
                     // Failures on one service, including a name absent from Windows, are swallowed
                     // so the rest still apply.
                     services[s.Name].Apply(Services, permanent);
-                    ++sPerc;
-                    if (handler != null)
+                    ++applied;
+                    if (ActivationProgress != null)
                     {
                         // Scaled by 99.9 so a normal step never reaches 100, which is reserved for
                         // completion; e.g. 10 of 10 gives 99.
-                        int perc = (int)(99.9 * sPerc / Services.Count);
+                        int perc = (int)(99.9 * applied / Services.Count);
                         if (changeProfile)
                         {
                             // After a switch the second half maps to 50-99; e.g. 80 becomes 90.
                             perc = 50 + (int)(perc * 0.5);
                         }
-                        handler(this, perc, true, s);
+                        ActivationProgress(this, perc, true, s);
                     }
                 }
                 catch (Exception)
@@ -142,7 +114,7 @@ namespace Dalrotia.Speedup.WinServices
                     // service started from.
                     origChanges.Add(d.GetOldState());
                 }
-                if (initial)
+                if (sameProfile)
                 {
                     RestoreFile.MergeChanges(this, origChanges, permanent);
                 }
@@ -150,9 +122,9 @@ namespace Dalrotia.Speedup.WinServices
                 {
                     RestoreFile.SaveChanges(this, origChanges, permanent);
                 }
-                if (handler != null)
+                if (ActivationProgress != null)
                 {
-                    handler(this, 100, true, null);
+                    ActivationProgress(this, 100, true, null);
                 }
             }
         }
@@ -166,11 +138,11 @@ namespace Dalrotia.Speedup.WinServices
             {
                 percentage = 1;
             }
-            if (handler != null)
+            if (ActivationProgress != null)
             {
                 // The old profile's deactivation fills the first half of this activation's
                 // progress.
-                handler(this, (int)(percentage * 0.5), start, service);
+                ActivationProgress(this, (int)(percentage * 0.5), start, service);
             }
         }
 
@@ -181,12 +153,12 @@ namespace Dalrotia.Speedup.WinServices
                 StringComparer.InvariantCultureIgnoreCase);
             // Expects "Name;service[,...];..."; only the text before the first comma is the
             // service name. Duplicate names make Add throw.
-            string[] strs = profileString.Split(';');
-            Name = strs[0];
-            for (int i = 1; i < strs.Length; ++i)
+            string[] entries = profileString.Split(';');
+            Name = entries[0];
+            for (int i = 1; i < entries.Length; ++i)
             {
-                var strs2 = strs[i].Split(',');
-                Services.Add(strs2[0], ProfileService.FromDefinition(strs2[0], this));
+                var fields = entries[i].Split(',');
+                Services.Add(fields[0], ProfileService.FromDefinition(fields[0], this));
             }
         }
 
