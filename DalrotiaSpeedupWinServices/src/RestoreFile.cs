@@ -38,10 +38,10 @@ namespace Dalrotia.Speedup.WinServices
             {
                 restore = LoadForRestore();
             }
-            IProfileServiceBase o;
-            if (restore.TryGetValue(serviceName, out o))
+            IProfileServiceBase state;
+            if (restore.TryGetValue(serviceName, out state))
             {
-                return o;
+                return state;
             }
             return null;
         }
@@ -179,9 +179,9 @@ namespace Dalrotia.Speedup.WinServices
                 name = p.Name;
             }
             string str = name + "\r\n" + permanent.ToString() + "\r\n";
-            foreach (var o in lst)
+            foreach (var service in lst)
             {
-                str += o.ToRestoreString() + "\r\n";
+                str += service.ToRestoreString() + "\r\n";
             }
             Log.Dbg(Log.LogLevel.Info, "SaveChanges @" + filename + ":\r\n" + str);
             File.WriteAllText(filename, str);
@@ -197,36 +197,36 @@ namespace Dalrotia.Speedup.WinServices
             Log.Dbg(Log.LogLevel.Debug, "MergeChanges");
             var lst = new List<IServiceBase>();
             var original = LoadForRestore();
-            IProfileServiceBase o;
-            foreach (var o2 in mod)
+            IProfileServiceBase saved;
+            foreach (var changed in mod)
             {
-                if (original.TryGetValue(o2.Name, out o))
+                if (original.TryGetValue(changed.Name, out saved))
                 {
-                    Log.Dbg(Log.LogLevel.Verbose, "MergeChanges - existing change: " + o.ToRestoreString());
-                    lst.Add(o);
+                    Log.Dbg(Log.LogLevel.Verbose, "MergeChanges - existing change: " + saved.ToRestoreString());
+                    lst.Add(saved);
                 }
                 else
                 {
-                    Log.Dbg(Log.LogLevel.Verbose, "MergeChanges - additional change: " + o2.ToRestoreString());
-                    lst.Add(o2);
+                    Log.Dbg(Log.LogLevel.Verbose, "MergeChanges - additional change: " + changed.ToRestoreString());
+                    lst.Add(changed);
                 }
             }
             // Keeps earlier saved services that this change does not touch.
-            foreach (var o3 in original.Values)
+            foreach (var earlier in original.Values)
             {
-                bool flag = false;
-                foreach (var o4 in mod)
+                bool touched = false;
+                foreach (var changed in mod)
                 {
-                    if (o4.Name == o3.Name)
+                    if (changed.Name == earlier.Name)
                     {
-                        flag = true;
+                        touched = true;
                         break;
                     }
                 }
-                if (!flag)
+                if (!touched)
                 {
-                    Log.Dbg(Log.LogLevel.Verbose, "MergeChanges - existing change: " + o3.ToRestoreString());
-                    lst.Add(o3);
+                    Log.Dbg(Log.LogLevel.Verbose, "MergeChanges - existing change: " + earlier.ToRestoreString());
+                    lst.Add(earlier);
                 }
             }
             Save(p, lst, permanent);
