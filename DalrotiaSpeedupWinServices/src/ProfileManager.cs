@@ -14,8 +14,8 @@ namespace Dalrotia.Speedup.WinServices
     public class ProfileManager : IProfileManager
     {
 
-        const string ProfileDefintionSDFFile = @"sdf\BoostProfiles.sdf";
-        const string ProfileDefintionCsvFile = "BoostProfiles.csv";
+        const string ProfileDefinitionSDFFile = @"sdf\BoostProfiles.sdf";
+        const string ProfileDefinitionCsvFile = "BoostProfiles.csv";
 
         IServiceConfigurator config;
 
@@ -42,13 +42,13 @@ namespace Dalrotia.Speedup.WinServices
                     var cur_s = current[key];
                     if(pre_s.IsDifferent(cur_s, permanent))
                     {
-                        var tmp = new ServiceDiff();
-                        tmp.Name = key;
-                        tmp.OldStartType = pre_s.StartType;
-                        tmp.OldStatus = pre_s.Status;
-                        tmp.StartType = cur_s.StartType;
-                        tmp.Status = cur_s.Status;
-                        ret.Add(tmp.Name, tmp);
+                        var diff = new ServiceDiff();
+                        diff.Name = key;
+                        diff.OldStartType = pre_s.StartType;
+                        diff.OldStatus = pre_s.Status;
+                        diff.StartType = cur_s.StartType;
+                        diff.Status = cur_s.Status;
+                        ret.Add(diff.Name, diff);
 
                         Log.Dbg(level, "Changed:" + cur_s);
                     }
@@ -59,17 +59,17 @@ namespace Dalrotia.Speedup.WinServices
                 if (!current.Keys.Contains(key))
                 {
                     var pre_s = pre[key];
-                    var tmp = new ServiceDiff();
+                    var diff = new ServiceDiff();
                     // Prefixed so the key cannot collide with a same-named entry in the result
                     // dictionary.
-                    tmp.Name = "Removed: " + key;
-                    tmp.OldStartType = pre_s.StartType;
-                    tmp.OldStatus = pre_s.Status;
+                    diff.Name = "Removed: " + key;
+                    diff.OldStartType = pre_s.StartType;
+                    diff.OldStatus = pre_s.Status;
 
                     // A vanished service is recorded as disabled and stopped.
-                    tmp.StartType = ServiceStartupType.Disabled;
-                    tmp.Status = ServiceControllerStatus.Stopped;
-                    ret.Add(tmp.Name, tmp);
+                    diff.StartType = ServiceStartupType.Disabled;
+                    diff.Status = ServiceControllerStatus.Stopped;
+                    ret.Add(diff.Name, diff);
 
                     Log.Dbg(level, "Removed:" + key);
                 }
@@ -79,16 +79,16 @@ namespace Dalrotia.Speedup.WinServices
                 if (!pre.Keys.Contains(key))
                 {
                     var cur_s = current[key];
-                    var tmp = new ServiceDiff();
-                    tmp.Name = "Added:" + key;
+                    var diff = new ServiceDiff();
+                    diff.Name = "Added:" + key;
                     // A new service is taken to have been disabled and stopped before, so
                     // restoring would disable it.
-                    tmp.OldStartType = ServiceStartupType.Disabled;
-                    tmp.OldStatus = ServiceControllerStatus.Stopped;
+                    diff.OldStartType = ServiceStartupType.Disabled;
+                    diff.OldStatus = ServiceControllerStatus.Stopped;
 
-                    tmp.StartType = cur_s.StartType;
-                    tmp.Status = cur_s.Status;
-                    ret.Add(tmp.Name, tmp);
+                    diff.StartType = cur_s.StartType;
+                    diff.Status = cur_s.Status;
+                    ret.Add(diff.Name, diff);
 
                     Log.Dbg(level, "Added:" + key);
                 }
@@ -105,16 +105,16 @@ namespace Dalrotia.Speedup.WinServices
         BoostProfileDefinitionParser parser;
         public Dictionary<string, IProfile> LoadProfiles(IDefinitionFileLoader loader, IServiceSettingsManager settings)
         {
-            Log.Dbg(Log.LogLevel.DEBUG_NoLog, "LoadProfiles @" + ProfileDefintionSDFFile);
+            Log.Dbg(Log.LogLevel.DEBUG_NoLog, "LoadProfiles @" + ProfileDefinitionSDFFile);
             var ret = new Dictionary<string, IProfile>(StringComparer.InvariantCultureIgnoreCase);
             parser = new BoostProfileDefinitionParser(loader, settings);
-            var lines = parser.LoadProfileTable(ProfileDefintionSDFFile, ProfileDefintionCsvFile);
+            var lines = parser.LoadProfileTable(ProfileDefinitionSDFFile, ProfileDefinitionCsvFile);
             foreach (var line in lines)
             {
                 Log.Dbg(Log.LogLevel.DEBUG_NoLog, "LoadProfile: " + line);
-                var tmp = ProfileFromDefinition(line);
-                tmp.Settings = settings;
-                ret.Add(tmp.Name, tmp);
+                var profile = ProfileFromDefinition(line);
+                profile.Settings = settings;
+                ret.Add(profile.Name, profile);
             }
             return ret;
         }
@@ -154,9 +154,9 @@ namespace Dalrotia.Speedup.WinServices
                                 try
                                 {
                                     Log.Dbg(Log.LogLevel.XDEBUG_Windows, "found " + dep.ServiceName);
-                                    var s2 = windowsServices[dep.ServiceName];
-                                    service.Dependencies.Add(dep.ServiceName, s2);
-                                    ((IWinServiceSetter)s2).ParentService = service;
+                                    var dependent = windowsServices[dep.ServiceName];
+                                    service.Dependencies.Add(dep.ServiceName, dependent);
+                                    ((IWinServiceSetter)dependent).ParentService = service;
                                 }
                                 catch (Exception depExp)
                                 {
@@ -191,11 +191,11 @@ namespace Dalrotia.Speedup.WinServices
             {
                 // Copies values into fresh objects so the snapshot does not follow later changes
                 // to the live services.
-                ServiceBase tmp = new ServiceBase();
-                tmp.Name = s.Name;
-                tmp.StartType = s.StartType;
-                tmp.Status = s.Status;
-                windowsSnapshotServices.Add(s.Name, tmp);
+                ServiceBase copy = new ServiceBase();
+                copy.Name = s.Name;
+                copy.StartType = s.StartType;
+                copy.Status = s.Status;
+                windowsSnapshotServices.Add(s.Name, copy);
             }
             return windowsSnapshotServices;
         }
@@ -229,25 +229,24 @@ namespace Dalrotia.Speedup.WinServices
 
         public static Dictionary<string, IServiceBase> LoadServicesFromExportFile(string fileName)
         {
-            Dictionary<string, IServiceBase> dict;
-            dict = new Dictionary<string, IServiceBase>(StringComparer.InvariantCultureIgnoreCase);
+            Dictionary<string, IServiceBase> dict = new Dictionary<string, IServiceBase>(StringComparer.InvariantCultureIgnoreCase);
 
             try
             {
                 var lines = File.ReadAllLines(fileName);
                 foreach (var l in lines)
                 {
-                    ServiceBase tmp = new ServiceBase();
+                    ServiceBase service = new ServiceBase();
                     string[] sp = l.Split(';');
                     // Skips the header and lines with fewer than three fields. Any parse failure
                     // or duplicate name ends reading but keeps the rows already loaded.
                     if (sp.Length > 2 && !sp[0].Equals("Name"))
                     {
-                        tmp.Name = sp[0];
-                        tmp.StartType = (ServiceStartupType)Enum.Parse(typeof(ServiceStartupType), sp[1]);
-                        tmp.Status = (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), sp[2]);
+                        service.Name = sp[0];
+                        service.StartType = (ServiceStartupType)Enum.Parse(typeof(ServiceStartupType), sp[1]);
+                        service.Status = (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), sp[2]);
 
-                        dict.Add(tmp.Name, tmp);
+                        dict.Add(service.Name, service);
                     }
                 }
             }
@@ -259,8 +258,7 @@ namespace Dalrotia.Speedup.WinServices
 
         Profile ProfileFromDefinition(string profileString)
         {
-            Profile p = new Profile(this, profileString);
-            return p;
+            return new Profile(this, profileString);
         }
     }
 }
