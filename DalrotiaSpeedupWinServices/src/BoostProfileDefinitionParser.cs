@@ -18,12 +18,12 @@ namespace Dalrotia.Speedup.WinServices
             this.settings = settings;
         }
 
-        class Profile
+        class ProfileColumn
         {
             public string Name;
             public List<string> include = new List<string>();
             public List<string> service = new List<string>();
-            public Profile(int column, string name)
+            public ProfileColumn(int column, string name)
             {
                 Name = name;
             }
@@ -49,7 +49,7 @@ namespace Dalrotia.Speedup.WinServices
         int profileStartColumn = 0;
         int serviceNamesColumn = 0;
         int regKeyColumn = 0;
-        List<Profile> profiles;
+        List<ProfileColumn> profiles;
         public string[] LoadProfileTable(string SdfFileName, string CsvFileName)
         {
             string content;
@@ -90,7 +90,6 @@ namespace Dalrotia.Speedup.WinServices
                     }
 
                     var servicename = row[serviceNamesColumn];
-                    var regValue = row[regKeyColumn];
                     foreach (var profile in profiles)
                     {
                         profile.service.Add(servicename);
@@ -118,7 +117,7 @@ namespace Dalrotia.Speedup.WinServices
 
         void FindProfiles(string line)
         {
-            profiles = new List<Profile>();
+            profiles = new List<ProfileColumn>();
             string[] strs = line.Split(';');
             for (int i = 0; i < strs.Length; ++i)
             {
@@ -126,7 +125,7 @@ namespace Dalrotia.Speedup.WinServices
                 // column is taken as the start of a contiguous block of profile columns.
                 if (strs[i].Contains("Mode"))
                 {
-                    profiles.Add(new Profile(i, strs[i]));
+                    profiles.Add(new ProfileColumn(i, strs[i]));
                     // Zero doubles as "not yet found", so a profile column at index 0 would not be
                     // recorded as the start.
                     if (profileStartColumn == 0)
