@@ -47,16 +47,14 @@ namespace Dalrotia.Speedup.WinServices
 
         public override string ToString()
         {
-            string sb = (String.Format("P({0},{1},{2})", Name, Status, StartType));
-            return sb;
+            return String.Format("P({0},{1},{2})", Name, Status, StartType);
         }
 
         public string ToRestoreString()
         {
-            string str;
             // Field order is Name;StartType;Status, unlike ToString and the export file columns
             // after Name.
-            str =  Name + ";" + StartType.ToString() + ";" + Status.ToString();
+            string str = Name + ";" + StartType.ToString() + ";" + Status.ToString();
             Log.Dbg(Log.LogLevel.DEBUG_NoLog, str);
             return str;
         }
