@@ -85,14 +85,14 @@ namespace Dalrotia.Speedup.ServiceProfiler
 						this.progress.ThreadToStart = new Thread(
 							new ThreadStart(
 								delegate {
-									Log.Dbg(Log.LogLevel.INFO + 4, "Restore thread started");
+									Log.Dbg(Log.LogLevel.DEBUG_NoLog, "Restore thread started");
 									Log.Dbg(Log.LogLevel.INFO, "restore");  
 									rf.RestoreFullBackup();
 								}
 							)
 						);
 
-						Log.Dbg(Log.LogLevel.INFO + 4, "Starting progress dialog");
+						Log.Dbg(Log.LogLevel.DEBUG_NoLog, "Starting progress dialog");
 						// ShowDialog blocks until the dialog closes, so the thread must be handed
 						// over before this call.
 						this.progress.ShowDialog();
@@ -119,13 +119,13 @@ namespace Dalrotia.Speedup.ServiceProfiler
 							new ThreadStart(
 								delegate
 									{
-										Log.Dbg(Log.LogLevel.INFO+4, "Deactivation thread started");
+										Log.Dbg(Log.LogLevel.DEBUG_NoLog, "Deactivation thread started");
 										profiles.CurrentProfile.Deactivate();
 									}
 							)
 						);
 
-						Log.Dbg(Log.LogLevel.INFO + 4, "Starting progress dialog");
+						Log.Dbg(Log.LogLevel.DEBUG_NoLog, "Starting progress dialog");
 						this.progress.ShowDialog();
 					}
 					else
@@ -167,7 +167,7 @@ namespace Dalrotia.Speedup.ServiceProfiler
 								new ThreadStart(
 									delegate
 										{
-											Log.Dbg(Log.LogLevel.INFO + 4, "Activation thread started");
+											Log.Dbg(Log.LogLevel.DEBUG_NoLog, "Activation thread started");
 											if (update)
 											{
 												profileToBeActivated.Activate(permanent);
@@ -180,7 +180,7 @@ namespace Dalrotia.Speedup.ServiceProfiler
 								)
 							);
 
-							Log.Dbg(Log.LogLevel.INFO + 4, "Starting progress dialog");
+							Log.Dbg(Log.LogLevel.DEBUG_NoLog, "Starting progress dialog");
 							this.progress.ShowDialog();
 						}
 						else
@@ -263,14 +263,12 @@ namespace Dalrotia.Speedup.ServiceProfiler
 
 				if (s.StartsWith("/top=", StringComparison.OrdinalIgnoreCase))
 				{
-					string t = s.Substring("/top=".Length);
-					int.TryParse(t, out this.top);
+					int.TryParse(s.Substring("/top=".Length), out this.top);
 				}
 
 				if (s.StartsWith("/left=", StringComparison.OrdinalIgnoreCase))
 				{
-					string l = s.Substring("/left=".Length);
-					int.TryParse(l, out this.left);
+					int.TryParse(s.Substring("/left=".Length), out this.left);
 				}
 				if (s.StartsWith("/language=", StringComparison.OrdinalIgnoreCase))
 				{
