@@ -198,11 +198,11 @@ namespace Dalrotia.Speedup.ServiceProfiler
             // Progress events arrive on the worker thread. Invoke marshals the update to the UI
             // thread, which owns both the progress window and the Active and Permanent controls,
             // and blocks the worker until the UI has been updated.
-            progress.Dispatcher.Invoke((Action)(() =>
+            progress.Dispatcher.Invoke(() =>
             {
                 progress.Update(percentage, start, service);
                 UpdateProfile();
-            }));
+            });
             // Each activation, deactivation or restore adds this handler again, so it is removed
             // at 100 percent. Without that, later runs would handle each event several times. A
             // run that never reports 100 stays subscribed.
@@ -219,7 +219,6 @@ namespace Dalrotia.Speedup.ServiceProfiler
             Dependencies.Items.Clear();
             if (e.AddedItems.Count > 0)
             {
-                IProfile selection = (IProfile)((ListBoxItem)RuleList.SelectedItem).Tag;
                 IWinService ws;
                 // The lookup uses the displayed name from the profile. Dependencies show only when
                 // that name is a key among the installed services.
