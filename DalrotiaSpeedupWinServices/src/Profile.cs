@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceProcess;
-using System.Threading;
 
 using Dalrotia.Speedup.Common;
 
